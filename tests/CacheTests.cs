@@ -17,6 +17,11 @@ namespace EVVEVAN.Common.Data.Tests
             return "item " + id + "/" + version;
         }
 
+        private string LoadOther(int id, int version)
+        {
+            return "other " + id + "/" + version;
+        }
+
         private string LoadAll()
         {
             return "all";
@@ -91,6 +96,7 @@ namespace EVVEVAN.Common.Data.Tests
             id = 3;
             Assert.Equal("item 3/2", cache.GetStaleOrWaitSmart(() => Load(id, 2)));
             Assert.Equal(2, _loads);
+            Assert.Equal("other 3/2", cache.GetStaleOrWaitSmart(() => LoadOther(id, 2)));
 
             Assert.Throws<ArgumentException>(() => cache.GetStaleOrWaitSmart(() => LoadAll()));
         }

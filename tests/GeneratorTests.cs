@@ -17,6 +17,13 @@ namespace EVVEVAN.Common.Data.Tests
         public List<Address> Addresses { get; set; }
         public int[] Numbers;
         public Address Home { get; set; }
+        public Person Manager { get; set; }
+        public Dictionary<string, int> Tags;
+        public HashSet<int> Codes;
+    }
+
+    public class Employee : Person
+    {
     }
 
     public class Address
@@ -45,6 +52,9 @@ namespace EVVEVAN.Common.Data.Tests
             Assert.NotNull(person.Addresses);
             Assert.NotNull(person.Numbers);
             Assert.False(string.IsNullOrEmpty(person.Home.Street));
+            Assert.Null(person.Manager);
+            Assert.NotNull(person.Tags);
+            Assert.NotNull(person.Codes);
 
             Assert.Equal(person.Name, again.Name);
             Assert.Equal(person.Age, again.Age);
@@ -52,6 +62,7 @@ namespace EVVEVAN.Common.Data.Tests
             Assert.Equal(person.Numbers, again.Numbers);
             Assert.Equal(person.Addresses.Count, again.Addresses.Count);
             Assert.Equal(person.Home.Street, again.Home.Street);
+            Assert.Equal(person.Tags, again.Tags);
         }
 
         [Fact]
@@ -75,6 +86,8 @@ namespace EVVEVAN.Common.Data.Tests
             Assert.NotEqual("Main street", person.Name);
             Assert.Equal(99, person.Age);
             Assert.NotEqual(99, person.Home.Number);
+            generator.For<Employee, bool>(x => x.Active).Use(g => true);
+            Assert.All(new[] { generator.Create<Employee>(), generator.Create<Employee>() }, e => Assert.True(e.Active));
             Assert.Throws<InvalidOperationException>(() => generator.For<Person, object>(x => (object)x.Age).Use(g => 1));
         }
     }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.Caching;
+using System.Runtime.CompilerServices;
 
 #endregion
 
@@ -23,6 +24,8 @@ namespace EVVEVAN.Common.Data.Cache
             return dateTime.Hour < 16 ? new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 16, 0, 0, 0) : new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, 16, 0, 0, 0).AddDays(1);
         }
 
+        // One report at a time, so that the read, remove and add below don't lose a count.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void AddException(string errorMessage, string customMessage, string tryCatchLocation, string methodName)
         {
             // The key is the hash of the four strings joined, so two reports differing only in how

@@ -145,6 +145,8 @@ namespace EVVEVAN.Common.Data.Cache
             {
                 throw new ArgumentException("GetStaleOrWaitSmart requires an expression based on variables to work. Please use GetStaleOrWait with manually specified key parameters");
             }
+            // The called method leads the key, so two loaders given the same values keep apart.
+            keys.Insert(0, ((MethodCallExpression)loader.Body).Method);
             return GetStaleOrWait(loader.Compile(), keys.ToArray());
         }
 
@@ -246,7 +248,8 @@ namespace EVVEVAN.Common.Data.Cache
                     return ci;
                 });
 
-            var cachedItem = _cache.ContainsKey(cacheKey) ? _cache[cacheKey] : null;
+            CachedItem<T> cachedItem;
+            _cache.TryGetValue(cacheKey, out cachedItem);
 
             if (cachedItem != null && cachedItem.Age > (MaxAge + MaxCacheStaleness))
             {

@@ -33,6 +33,7 @@ namespace EVVEVAN.Common.Data.DataGenerator
 
         private List<CreateFunc> CreateFunctions = new List<CreateFunc>();
         private Dictionary<Type, List<CreateFunc>> SpecificCreateFunctions = new Dictionary<Type, List<CreateFunc>>();
+        private HashSet<Type> TypesInCreation = new HashSet<Type>();
 
         public Generator()
         {
@@ -77,12 +78,19 @@ namespace EVVEVAN.Common.Data.DataGenerator
             var type = typeof(T);
             if (typeof(IEnumerable).IsAssignableFrom(type) && type != typeof(String))
             {
-                // Any generic enumerable becomes a List of its first type argument, so T must be
-                // assignable from that List.
+                // A generic enumerable gets a List of its first type argument: returned as it is
+                // where T takes a List, used as the keys of a dictionary, or else handed to T's
+                // constructor, as for a HashSet.
                 if (type.IsGenericType)
                 {
                     var list = CreateList(type.GetGenericArguments().First());
-                    return (T)list;
+                    if (typeof(IDictionary).IsAssignableFrom(type))
+                    {
+                        var dictionary = (IDictionary)Activator.CreateInstance(type);
+                        foreach (var key in list) dictionary[key] = CreateAny(type.GetGenericArguments().Last());
+                        return (T)dictionary;
+                    }
+                    return type.IsInstanceOfType(list) ? (T)list : (T)Activator.CreateInstance(type, list);
                 }
 
                 if (type.IsArray)
@@ -99,8 +107,13 @@ namespace EVVEVAN.Common.Data.DataGenerator
             }
 
             // Nullable<T> is a struct, so nullable members come here and need their own creators.
+            // A class already being created further up, such as a parent reference, is left null.
             if (type.IsClass && type != typeof(String))
-                return (T)CreateObject<T>();
+            {
+                if (!TypesInCreation.Add(type)) return default(T);
+                try { return (T)CreateObject<T>(); }
+                finally { TypesInCreation.Remove(type); }
+            }
             else
             {
                 var creator = GetCreator<T>(name);
@@ -119,8 +132,8 @@ namespace EVVEVAN.Common.Data.DataGenerator
 
             for (int i = 0; i < count; i++)
             {
-                // Items get no member name, so the most recently registered creator for the item
-                // type wins, whatever its name matcher.
+                // Items get no member name, so an unnamed creator for the item type is taken
+                // before a named one.
                 ret.Add(CreateAny(itemtype));
             }
 
@@ -169,7 +182,7 @@ namespace EVVEVAN.Common.Data.DataGenerator
                                .Where(f => f.f != null)
                                .Select(f => f.x);
 
-            if (!String.IsNullOrEmpty(name))
+            if (name != null)
             {
                 // True sorts first and the sort is stable. An empty matcher counts as contained in
                 // every name, so a named creator beats an unnamed one only if it was registered
@@ -267,12 +280,12 @@ namespace EVVEVAN.Common.Data.DataGenerator
                             {
                                 var fieldName = expr.Member.Name;
 
-                                if (!funcs.ContainsKey(expr.Member.ReflectedType))
+                                if (!funcs.ContainsKey(expr.Expression.Type))
                                 {
-                                    funcs.Add(expr.Member.ReflectedType, new List<CreateFunc>());
+                                    funcs.Add(expr.Expression.Type, new List<CreateFunc>());
                                 }
 
-                                funcs[expr.Member.ReflectedType].Add(new CreateFunc() { NameMatch = fieldName, Func = func });
+                                funcs[expr.Expression.Type].Add(new CreateFunc() { NameMatch = fieldName, Func = func });
 
                                 return;
                             }
