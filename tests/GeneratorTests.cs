@@ -86,8 +86,8 @@ namespace EVVEVAN.Common.Data.Tests
             Assert.NotEqual("Main street", person.Name);
             Assert.Equal(99, person.Age);
             Assert.NotEqual(99, person.Home.Number);
-            generator.For<Employee, bool>(x => x.Active).Use(g => true);
-            Assert.All(new[] { generator.Create<Employee>(), generator.Create<Employee>() }, e => Assert.True(e.Active));
+            generator.For<Employee, int>(x => x.Age).Use(g => 77);
+            Assert.Equal(77, generator.Create<Employee>().Age);
             Assert.Throws<InvalidOperationException>(() => generator.For<Person, object>(x => (object)x.Age).Use(g => 1));
         }
     }
