@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
@@ -128,9 +127,8 @@ namespace EVVEVAN.Common.Data.Cache
                 // Only a body that is a single method call works; each argument must be a
                 // primitive constant or a captured local, whose current value becomes part of the
                 // key.
-                var lambda = loader.Body as MethodCallExpression;
-                ReadOnlyCollection<Expression> arguments = lambda.Arguments;
-                keys.AddRange(arguments.Select(FindValue));
+                var call = loader.Body as MethodCallExpression;
+                keys.AddRange(call.Arguments.Select(FindValue));
             }
             catch (ArgumentException)
             {
@@ -167,8 +165,7 @@ namespace EVVEVAN.Common.Data.Cache
                 var ce = me.Expression as ConstantExpression;
                 // A captured local appears as a field read on the closure constant, so its value
                 // is read by reflection at call time.
-                var val = ((FieldInfo)me.Member).GetValue(ce.Value);
-                return val;
+                return ((FieldInfo)me.Member).GetValue(ce.Value);
             }
             throw new ArgumentException("Expression type could not be determined", "loader");
         }
