@@ -27,9 +27,9 @@ namespace EVVEVAN.Common.Data.DataGenerator
 
             // Gives a day offset of -14 to -1 and a minute offset of -1000 to -1, so results are
             // always in the past, up to about 14.7 days back.
-            var random = generator.Random.Next(0, 14);
+            var daysRandom = generator.Random.Next(0, 14);
             var minutesRandom = generator.Random.Next(0, 1000);
-            returnDateTime = returnDateTime.AddDays(-14 + random);
+            returnDateTime = returnDateTime.AddDays(-14 + daysRandom);
             returnDateTime = returnDateTime.AddMinutes(-1000 + minutesRandom);
             return returnDateTime;
         }
