@@ -121,13 +121,12 @@ namespace EVVEVAN.Common.Data.Cache
         public T GetStaleOrWaitSmart(Expression<Func<T>> loader)
         {
             var keys = new List<object>();
+            // Only a body that is a single method call works; each argument must be a primitive
+            // constant or a captured local, whose current value becomes part of the key.
+            var call = loader.Body as MethodCallExpression;
 
             try
             {
-                // Only a body that is a single method call works; each argument must be a
-                // primitive constant or a captured local, whose current value becomes part of the
-                // key.
-                var call = loader.Body as MethodCallExpression;
                 keys.AddRange(call.Arguments.Select(FindValue));
             }
             catch (ArgumentException)
@@ -144,7 +143,7 @@ namespace EVVEVAN.Common.Data.Cache
                 throw new ArgumentException("GetStaleOrWaitSmart requires an expression based on variables to work. Please use GetStaleOrWait with manually specified key parameters");
             }
             // The called method leads the key, so two loaders given the same values keep apart.
-            keys.Insert(0, ((MethodCallExpression)loader.Body).Method);
+            keys.Insert(0, call.Method);
             return GetStaleOrWait(loader.Compile(), keys.ToArray());
         }
 
